@@ -230,7 +230,7 @@ public partial class MainWindow : Window
         try
         {
             // The path and shortcut choice are read once, at the start.
-            var executable = await _engine.InstallAsync(InstallPathTextBox.Text, ShortcutCheckBox.IsChecked == true);
+            var executable = await _engine.InstallAsync(InstallPathTextBox.Text, ShortcutCheckBox.IsChecked == true, System.Threading.CancellationToken.None);
             _installedExecutable = executable;
             // Give the restrained progress treatment a full, readable pass before switching pages.
             var minimumDuration = TimeSpan.FromMilliseconds(2200);
