@@ -235,7 +235,7 @@ internal sealed class InstallerEngine
     private static void ValidateInstalledExecutableVersion(string installedExecutable)
     {
         var version = FileVersionInfo.GetVersionInfo(installedExecutable).FileVersion;
-        if (!string.Equals(version, "0.1.3", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(version, StudioRelease.Version, StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidOperationException("설치된 DORVARIX Studio 실행 파일의 버전을 확인할 수 없습니다.");
         }
@@ -247,7 +247,7 @@ internal sealed class InstallerEngine
         using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
         using var uninstallKey = baseKey.OpenSubKey(UninstallRegistryPath);
         var installedVersion = uninstallKey?.GetValue("DisplayVersion") as string;
-        if (!string.Equals(installedVersion, "0.1.3", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(installedVersion, StudioRelease.Version, StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidOperationException("설치 버전 정보를 확인할 수 없습니다.");
         }
