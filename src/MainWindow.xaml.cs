@@ -230,8 +230,7 @@ public partial class MainWindow : Window
         try
         {
             // The path and shortcut choice are read once, at the start.
-            var executable = await _engine.InstallAsync(InstallPathTextBox.Text, ShortcutCheckBox.IsChecked == true, System.Threading.CancellationToken.None);
-            _installedExecutable = executable;
+            _installedExecutable = await _engine.InstallAsync(InstallPathTextBox.Text, ShortcutCheckBox.IsChecked == true, System.Threading.CancellationToken.None);
             // Give the restrained progress treatment a full, readable pass before switching pages.
             var minimumDuration = TimeSpan.FromMilliseconds(2200);
             // This pads short installs to 2.2 s in total. For example, a 500 ms install waits
